@@ -6,14 +6,16 @@ using System.Linq.Expressions;
 namespace Telbeto.System.Multitenancy.ContextFactory
 {
     /// <summary>
-    /// Typed wrapper over the untyped store: each method passes its arguments straight to the
-    /// generic call with T, adding no logic of its own.
+    /// Typed wrapper over a repository already bound to one context and tenant: each method
+    /// passes its other arguments to the generic call with T, adding no logic of its own; the
+    /// context arguments are those the repository was created with, and are not passed on.
     /// </summary>
     public class TelbetoEfRepository<T> : ITelbetoEfRepository<T>
            where T : TenantEntityBase, new()
     {
         /// <summary>
-        /// Shared store that all typed repositories delegate to; this class holds no other state.
+        /// The tenant's repository that this typed repository delegates to; this class holds no
+        /// other state.
         /// </summary>
         private readonly ITelbetoEfRepository _repository;
 
@@ -24,7 +26,7 @@ namespace Telbeto.System.Multitenancy.ContextFactory
 
         public IQueryable<T> Query(ContextArguments args)
         {
-            return _repository.Query<T>(args);
+            return _repository.Query<T>();
         }
 
         /// <summary>
@@ -33,17 +35,17 @@ namespace Telbeto.System.Multitenancy.ContextFactory
         /// </summary>
         public Task<T> FindAsync(ContextArguments args, Expression<Func<T, bool>> expr = null)
         {
-            return _repository.FindAsync<T>(args, expr);
+            return _repository.FindAsync<T>(expr);
         }
 
         public Task<List<T>> SearchAsync(ContextArguments args, Expression<Func<T, bool>> expr = null)
         {
-            return _repository.SearchAsync<T>(args, expr);
+            return _repository.SearchAsync<T>(expr);
         }
 
         public Task<PagedList<T>> ListPagedAsync(ContextArguments args, PageQueryBase page, Expression<Func<T, bool>> expr = null)
         {
-            return _repository.ListPagedAsync<T>(args, page, expr);
+            return _repository.ListPagedAsync<T>(page, expr);
         }
 
         /// <summary>
@@ -52,7 +54,7 @@ namespace Telbeto.System.Multitenancy.ContextFactory
         /// </summary>
         public Task Entry(ContextArguments args, T entity, EntityState state)
         {
-            return _repository.Entry<T>(args, entity, state);
+            return _repository.Entry<T>(entity, state);
         }
 
         /// <summary>
@@ -60,7 +62,7 @@ namespace Telbeto.System.Multitenancy.ContextFactory
         /// </summary>
         public Task<int> BatchCommand(ContextArguments args, Action<DbContext> commands)
         {
-            return _repository.BatchCommand(args, commands);
+            return _repository.BatchCommand(commands);
         }
     }
 }
