@@ -16,9 +16,10 @@ namespace BackEnd.Tests
 		public int Price { get; set; }
 	}
 
-	public class ShopContext(DbContextOptions<ShopContext> options, ILogger<ShopContext> logger) : DbContext(options)
+	public class ShopContext(DbContextOptions<ShopContext> options, ILogger<ShopContext> logger, IServiceProvider services) : DbContext(options)
 	{
 		public ILogger<ShopContext> Logger { get; } = logger;
+		public IServiceProvider Services { get; } = services;
 		public DbSet<Item> Items => Set<Item>();
 	}
 
@@ -107,6 +108,7 @@ namespace BackEnd.Tests
 			using (var context = (ShopContext)Contexts.CreateContext(Args(_tenant, "perTenant")))
 			{
 				Assert.NotNull(context.Logger);
+				Assert.NotNull(context.Services.GetService<ILogger<ShopContext>>());
 				context.Database.EnsureCreated();
 				context.Items.Add(new Item { TenantId = _tenant, Name = "Apple" });
 				context.SaveChanges();

@@ -58,12 +58,11 @@ namespace Telbeto.System.Multitenancy.ContextFactory
 		/// <returns>A new instance of DbContext.</returns>
 		public DbContext CreateContext(ContextArguments args)
 		{
-			// The scope is disposed when this method returns, but the returned context is not
-			// disposed with it and stays owned by the caller.
-			using var scope = _serviceProvider.CreateScope();
+			// The context and its dependencies come from the scope this factory was resolved from,
+			// so they live as long as that scope; the returned context stays owned by the caller.
 			// An unknown context name yields null here, and the invocation below then throws a
 			// NullReferenceException instead of a named error.
-			var contextFactory = scope.ServiceProvider.GetKeyedService<ContextFactory>(args.ContextName);
+			var contextFactory = _serviceProvider.GetKeyedService<ContextFactory>(args.ContextName);
 			return contextFactory!.Invoke(args);
 		}
 	}
