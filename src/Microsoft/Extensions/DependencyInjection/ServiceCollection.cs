@@ -58,8 +58,7 @@ namespace Microsoft.Extensions.DependencyInjection
 				var optionsBuilder = configurator(sp, args);
 				// The options are passed as an explicit argument and any other constructor
 				// parameters of T are resolved from the provider.
-				var context = ActivatorUtilities.CreateInstance<T>(sp, optionsBuilder.Options);
-				return context;
+				return ActivatorUtilities.CreateInstance<T>(sp, optionsBuilder.Options);
 			});
 
 			return this;
