@@ -11,41 +11,41 @@ namespace Telbeto.System.Multitenancy.ContextFactory
     /// </summary>
     public interface ITelbetoEfRepository<T> where T : TenantEntityBase, new()
     {
-        //
-        // Summary:
-        //     Find entity
+        /// <summary>
+        /// Find entity
+        /// </summary>
         Task<T> FindAsync(ContextArguments args, Expression<Func<T, bool>> expr = null);
 
-        //
-        // Summary:
-        //     List
+        /// <summary>
+        /// List
+        /// </summary>
         Task<List<T>> SearchAsync(ContextArguments args, Expression<Func<T, bool>> expr = null);
 
-        //
-        // Summary:
-        //     List paged
+        /// <summary>
+        /// List paged
+        /// </summary>
         Task<PagedList<T>> ListPagedAsync(ContextArguments args, PageQueryBase page, Expression<Func<T, bool>> expr = null);
 
 
-        //
-        // Summary:
-        //     Entry, Add, Update, Delete
+        /// <summary>
+        /// Entry, Add, Update, Delete
+        /// </summary>
         Task Entry(ContextArguments args, T entity, EntityState state);
 
 
-        //
-        // Summary:
-        //     For commit batch upload data, and manual commit resultId.
-        //
-        // Returns:
-        //     aggregate row changes.
+        /// <summary>
+        /// For commit batch upload data, and manual commit resultId.
+        /// </summary>
+        /// <returns>
+        /// aggregate row changes.
+        /// </returns>
         Task<int> BatchCommand(ContextArguments args, Action<DbContext> commands);
 
-        //
-        // Summary:
-        //     Clients need more complex query but async method to list data, and ef must
-        //     two action that one does list, another does count rows, so it is the method
-        //     that you need.
+        /// <summary>
+        /// Clients need more complex query but async method to list data, and ef must
+        /// two action that one does list, another does count rows, so it is the method
+        /// that you need.
+        /// </summary>
         IQueryable<T> Query(ContextArguments args);
     }
 }
